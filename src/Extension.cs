@@ -14,7 +14,7 @@ namespace SOLNOTEC.SDK.Virtual.Pool
 {
     public partial class Extension : CPLLCSDKExtension
     {
-        private CPLLCSDKDevicePoolController controller;
+        private CPLLCSDKDevicePool controller;
         private SOLNOTECPoolControllerDevice device;
 
         #region constructor
@@ -27,9 +27,10 @@ namespace SOLNOTEC.SDK.Virtual.Pool
                 onConsole?.Invoke(string.Format(aa.ii(97656760), aa.ii(97656750), isTesting));
                 device = (SOLNOTECPoolControllerDevice)Device;
                 LinkValues();
-                controller = new CPLLCSDKDevicePoolController(this, device);
+                controller = new CPLLCSDKDevicePool(this, device);
                 controller.onConsole = toConsole;
                 controller.onException = onException;
+                addDevice(controller);
                 ConfigureExtension();
                 controller.Link();
             }
@@ -61,7 +62,7 @@ namespace SOLNOTEC.SDK.Virtual.Pool
                 isExtension = true,
                 licenseKey = aa.ii(97656796),
                 licenseBundle = aa.ii(97745392),
-                isDevice = false,
+                isDevice = true,
                 hasActions = false,
                 hasEvents = false,
                 hasEnableDisable = false,
@@ -229,7 +230,7 @@ namespace SOLNOTEC.SDK.Virtual.Pool
                 if (on != null && setpoint != null && current != null && status != null)
                     status.text = on.isOn && current.number < setpoint.number ? aa.ii(97674213) : aa.ii(97728302);
             }
-            controller?.Update();
+            controller?.update();
         }
 
         #endregion
@@ -241,7 +242,7 @@ namespace SOLNOTEC.SDK.Virtual.Pool
             onConsole?.Invoke(string.Format(aa.ii(97655252), aa.ii(97656750), state));
             device.isAvailable = state;
             controller.licenseStateChanged(state);
-            controller.Update();
+            controller.update();
         }
 
         #endregion
@@ -266,7 +267,7 @@ namespace SOLNOTEC.SDK.Virtual.Pool
                 base.ApplyConfigurationItems(action, stepId, values);
                 if (eDict.Count == 0)
                 {
-                    controller.Update();
+                    controller.update();
                     onEnd();
                     onConsole?.Invoke(aa.ii(97655362));
                 }
@@ -285,7 +286,7 @@ namespace SOLNOTEC.SDK.Virtual.Pool
         public override void onUpdate()
         {
             onConsole?.Invoke(aa.ii(97655525));
-            controller.Update();
+            controller.update();
         }
 
         #endregion

@@ -167,11 +167,11 @@ namespace SOLNOTEC.SDK.EntityModel
             uiBase.onConsole = consoleHandler;
             uiBase.onException += onException;
             if (control.toggleSwitch != null)
-                control.toggleSwitch.onValueChanged += value => onControlChanged(control, value, value.ToString());
+                control.toggleSwitch.onValueChanged += value => setPartValue(control, part => part.onSetOn(value), value.ToString());
             if (control.dropDown != null)
-                control.dropDown.onValueChanged = value => onControlChanged(control, value, value);
+                control.dropDown.onValueChanged = value => setPartValue(control, part => part.onSetText(value), value);
             if (control.slider != null)
-                control.slider.onValueChanged += value => onControlChanged(control, value, value.ToString(CultureInfo.InvariantCulture));
+                control.slider.onValueChanged += value => setPartValue(control, part => part.onSetNumber(value), value.ToString(CultureInfo.InvariantCulture));
         }
 
         private void setPartValue(PoolControl control, Action<SOLNOTECPoolPartValue> apply, string text)
@@ -919,7 +919,7 @@ namespace SOLNOTEC.SDK.EntityModel
 
             public CPLLCSDKExtensionUIBase getUI()
             {
-                return (CPLLCSDKExtensionUIBase) toggleSwitch ?? dropDown ?? slider;
+                return (CPLLCSDKExtensionUIBase) toggleSwitch ?? (CPLLCSDKExtensionUIBase) dropDown ?? slider;
             }
         }
     }
