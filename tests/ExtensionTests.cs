@@ -192,7 +192,7 @@ public class ExtensionTests
         Extension pool = Licensed(("uiTitle", "Backyard"), ("pinCode", "1234"));
         var pool1 = typeof(Extension).GetField("controller", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pool);
         var pin = (CPLLCSDKExtensionUIPinCode)pool1.GetType().GetField("pinCodeUI", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pool1);
-        pin.lockSeconds = 1.5;
+        pin.lockSeconds = 2;
         Assert.True(Get<bool>(pool, "ce20"));
         Assert.Contains("pin=\"True\"", Get<string>(pool, "ceUICrosspoint"));
         Assert.Contains("<PinCode", Get<string>(pool, "ceUICrosspoint"));
@@ -201,9 +201,9 @@ public class ExtensionTests
         Assert.True(Get<bool>(pool, "ce20"));
         pool.Actions["ce20"]("1234");
         Assert.False(Get<bool>(pool, "ce20"));
-        Thread.Sleep(1000);
+        Thread.Sleep(1200);
         pool.Actions["ce202"]("true"); // a press pushes the relock back
-        Thread.Sleep(1000);
+        Thread.Sleep(1200);
         Assert.False(Get<bool>(pool, "ce20"));
         Assert.True(SpinWait.SpinUntil(() => Get<bool>(pool, "ce20"), 5000));
     }

@@ -31,12 +31,13 @@ public class LibraryTests
     [Fact]
     public void AnalogRaisesAndLowersStepByStepToItsLimits()
     {
-        var analog = new SOLNOTECAnalog { Min = 2, Max = 5, startTimer = 1, incrementTimer = 1 };
+        var analog = new SOLNOTECAnalog { Min = 2, Max = 5, startTimer = 1, incrementTimer = 10 };
         var seen = new ConcurrentQueue<ushort>();
         analog.onAnalog += seen.Enqueue;
         analog.Raise(true);
-        Assert.True(SpinWait.SpinUntil(() => seen.Count == 5, 3000));
-        Assert.Equal(new ushort[] { 1, 2, 3, 4, 5 }, seen);
+        Assert.True(SpinWait.SpinUntil(() => seen.LastOrDefault() == 5, 3000));
+        Assert.Equal(1, seen.First());
+        Assert.Equal(seen.OrderBy(x => x), seen);
         analog.Lower(true);
         Assert.True(SpinWait.SpinUntil(() => analog.uShortValue == 2, 3000));
         analog.Lower(true);

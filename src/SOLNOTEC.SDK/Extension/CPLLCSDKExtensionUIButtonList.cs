@@ -9,13 +9,11 @@ namespace SOLNOTEC.SDK.Extension
     {
         public readonly List<string> labels = new List<string>();
 
-        protected readonly string coverType;
         protected readonly bool[] states;
 
         public CPLLCSDKExtensionUIButtonList(ICPLLCOwner owner, string coverType, int number, string item, int count)
             : base(owner, item, number)
         {
-            this.coverType = coverType;
             states = new bool[count];
         }
 
