@@ -169,6 +169,8 @@ public class ExtensionTests
             "Pool Lights: Off  Party", "Waterfall: Off", "SOLNOTEC Pool Simulator" }, Lines(pool));
         pool.licenseStateChanged(false);
         Assert.False(Get<bool>(pool, "ceLicensed"));
+        Assert.Equal("Offline", Lines(pool)[0]);
+        Assert.Equal("Offline", Get<string>(pool, "ceUISubtitle"));
     }
 
     [Fact]

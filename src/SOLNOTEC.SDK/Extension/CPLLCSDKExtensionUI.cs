@@ -46,6 +46,7 @@ namespace SOLNOTEC.SDK.Extension
             addProperty(key + "Enabled", true);
         }
 
+        // a part without actions, such as a text list, registers none
         public virtual void establishActions()
         {
         }
