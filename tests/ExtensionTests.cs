@@ -19,7 +19,7 @@ public class ExtensionTests
 
     private static Extension Start() => new Extension(new DriverControllerCreationArgs(), new DriverImplementationResources());
 
-    private static Crestron.DeviceDrivers.EntityModel.Data.ConfigurationItemErrors Apply(Extension pool, params (string item, string value)[] values) =>
+    private static ConfigurationItemErrors Apply(Extension pool, params (string item, string value)[] values) =>
         pool.ConfigurationController.ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction.Apply, PoolStep,
             values.ToDictionary(x => x.item, x => (DriverEntityValue?)x.value));
 

@@ -228,7 +228,6 @@ namespace SOLNOTEC.SDK.Extension
         {
             setAvailable(choices);
             setProperty(key + "Choices", string.Join("\n", available));
-            establishEvents();
         }
 
         public void establishEvents()
