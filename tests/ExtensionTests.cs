@@ -8,6 +8,7 @@ using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.BaseClass.EntityModel;
+using SOLNOTEC.SDK;
 using SOLNOTEC.SDK.Extension;
 using SOLNOTEC.SDK.Host;
 using SOLNOTEC.SDK.Virtual.Pool;
@@ -37,6 +38,9 @@ public class ExtensionTests
         License(pool);
         return pool;
     }
+
+    private static object Controller(Extension pool) =>
+        typeof(Extension).GetField("controller", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pool);
 
     private static T Get<T>(Extension pool, string name) => ((SOLNOTECProperty<T>)pool.Properties[name]).Value;
 
@@ -163,7 +167,13 @@ public class ExtensionTests
     [Fact]
     public void TileAndStatusLinesShowThePool()
     {
-        Extension pool = Licensed();
+        Extension pool = Start();
+        pool.Settings.hasEvents = true; // the product leaves events off; its online/offline events are written for it
+        ((ICPLLCDeviceExtension)Controller(pool)).establishEvents();
+        Assert.Null(Apply(pool, ("uiTitle", "Backyard")));
+        License(pool);
+        var raised = new List<string>();
+        pool.EventRaised += (name, text) => raised.Add(text);
         Assert.Equal("78°F of 82°F", Get<string>(pool, "ceUISubtitle"));
         Assert.Equal(new[] { "Pool Heater: Off  82°F", "Filter Pump: Off  60%", "Spa Heater: Off  100°F", "Spa Jets: Off",
             "Pool Lights: Off  Party", "Waterfall: Off", "SOLNOTEC Pool Simulator" }, Lines(pool));
@@ -171,6 +181,7 @@ public class ExtensionTests
         Assert.False(Get<bool>(pool, "ceLicensed"));
         Assert.Equal("Offline", Lines(pool)[0]);
         Assert.Equal("Offline", Get<string>(pool, "ceUISubtitle"));
+        Assert.Equal(new[] { "Controller is now Offline" }, raised);
     }
 
     [Fact]
@@ -192,7 +203,7 @@ public class ExtensionTests
     public void PinLocksUntilTheRightPinAndRelocksAfterItsTimeout()
     {
         Extension pool = Licensed(("uiTitle", "Backyard"), ("pinCode", "1234"));
-        var pool1 = typeof(Extension).GetField("controller", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pool);
+        var pool1 = Controller(pool);
         var pin = (CPLLCSDKExtensionUIPinCode)pool1.GetType().GetField("pinCodeUI", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pool1);
         pin.lockSeconds = 2;
         Assert.True(Get<bool>(pool, "ce20"));
