@@ -674,7 +674,7 @@ namespace SOLNOTEC.SDK.EntityModel
         {
             if (!getDevice().isAvailable)
                 return "Offline";
-            var part = getPartDevices().Select(x => x.Capabilities.poolPart).FirstOrDefault(x => x?.value("temp") != null);
+            var part = getPartDevices().Select(x => x.Capabilities.poolPart).FirstOrDefault(x => x.value("temp") != null);
             if (part == null)
                 return "No Pool Part";
             var value = part.value("temp");
