@@ -112,8 +112,8 @@ namespace SOLNOTEC.SDK.EntityModel
             messagesUI?.Dispose();
             republishTimer?.Dispose();
             lock (controlsLock)
-                foreach (var part in controls)
-                    part.getUI()?.Dispose();
+                foreach (var control in controls)
+                    control.getUI()?.Dispose();
         }
 
         public void Link()
@@ -148,8 +148,8 @@ namespace SOLNOTEC.SDK.EntityModel
                 lock (controlsLock)
                 {
                     isLinked = true;
-                    foreach (var part in controls)
-                        linkControl(part);
+                    foreach (var control in controls)
+                        linkControl(control);
                 }
 
                 updateUIInitialize();
@@ -182,12 +182,12 @@ namespace SOLNOTEC.SDK.EntityModel
             pinCodeUI?.timerExtend();
             if (!getSettings().isDevice)
                 return;
-            var part = findPartValue(control);
-            if (part == null || !part.canSet)
+            var value = findPartValue(control);
+            if (value == null || !value.canSet)
                 return;
             try
             {
-                apply(part);
+                apply(value);
             }
             catch (Exception ex)
             {
@@ -248,9 +248,9 @@ namespace SOLNOTEC.SDK.EntityModel
             enableDisableUI(runStateUI?.State ?? true);
             onlineEvent?.Reset();
             lock (controlsLock)
-                foreach (var part in controls)
-                    if (part.changeEvent != null)
-                        part.changeEvent.Reset();
+                foreach (var control in controls)
+                    if (control.changeEvent != null)
+                        control.changeEvent.Reset();
             update();
         }
 
@@ -273,7 +273,7 @@ namespace SOLNOTEC.SDK.EntityModel
             string layout;
             lock (controlsLock)
                 layout = string.Join("\n",
-                    controls.Select(part => part.kind + "|" + part.deviceId + "|" + part.valueKey + "|" + part.title).ToArray());
+                    controls.Select(control => control.kind + "|" + control.deviceId + "|" + control.valueKey + "|" + control.title).ToArray());
             onConsole?.Invoke(string.Format("CS+ {0} {1} storeLayout {2} parts", "SOLNOTEC.SDK", getDevice().Name,
                 controls.Count));
             getOwner().nd.storeSaved(csLayout, layout, getOwner().ConfigurationController);
@@ -293,8 +293,8 @@ namespace SOLNOTEC.SDK.EntityModel
                 lock (controlsLock)
                 {
                     propertiesEstablished = true;
-                    foreach (var part in controls)
-                        part.getUI().establishProperties();
+                    foreach (var control in controls)
+                        control.getUI().establishProperties();
                 }
             }
             catch (Exception e)
@@ -311,8 +311,8 @@ namespace SOLNOTEC.SDK.EntityModel
             lock (controlsLock)
             {
                 actionsEstablished = true;
-                foreach (var part in controls)
-                    part.getUI().establishActions();
+                foreach (var control in controls)
+                    control.getUI().establishActions();
             }
         }
 
@@ -332,8 +332,8 @@ namespace SOLNOTEC.SDK.EntityModel
                 lock (controlsLock)
                 {
                     eventsEstablished = true;
-                    foreach (var part in controls)
-                        establishControlEvents(part);
+                    foreach (var control in controls)
+                        establishControlEvents(control);
                 }
 
                 if (!getSettings().hasEvents)
@@ -380,9 +380,9 @@ namespace SOLNOTEC.SDK.EntityModel
             var pools = getDevice().Capabilities.poolController;
             return from device in pools.pools.SelectMany(x => x.parts).Concat(pools.parts)
                 where device.Capabilities.poolPart != null
-                from part in device.Capabilities.poolPart.values
-                where part.hasRange || part.available.Count > 0
-                select new KeyValuePair<SOLNOTECBaseDevice, SOLNOTECPoolPartValue>(device, part);
+                from value in device.Capabilities.poolPart.values
+                where value.hasRange || value.available.Count > 0
+                select new KeyValuePair<SOLNOTECBaseDevice, SOLNOTECPoolPartValue>(device, value);
         }
 
         private List<SOLNOTECBaseDevice> getPartDevices()
@@ -415,33 +415,32 @@ namespace SOLNOTEC.SDK.EntityModel
             var name = string.IsNullOrEmpty(device.Name) ? device.ID : device.Name;
             if (partValue.Key == "value")
                 return name;
-            var value = name + " " + splitWords(partValue.Key);
-            var units1 = unitsText(partValue.units);
-            return partValue.Kind == SOLNOTECPoolValueKind.Number && units1.Length > 0 ? value + " " + units1.Trim() : value;
+            var title = name + " " + splitWords(partValue.Key);
+            var units = unitsText(partValue.units);
+            return partValue.Kind == SOLNOTECPoolValueKind.Number && units.Length > 0 ? title + " " + units.Trim() : title;
         }
 
         private static string splitWords(string text)
         {
-            var str = new StringBuilder();
-            var str1 = text ?? string.Empty;
-            for (var index = 0; index < str1.Length; ++index)
+            var words = new StringBuilder();
+            var source = text ?? string.Empty;
+            for (var index = 0; index < source.Length; ++index)
             {
-                var ch = str1[index];
-                if (str.Length == 0)
-                    str.Append(char.ToUpperInvariant(ch));
+                var ch = source[index];
+                if (words.Length == 0)
+                    words.Append(char.ToUpperInvariant(ch));
                 else if (char.IsUpper(ch))
-                    str.Append(' ').Append(ch);
+                    words.Append(' ').Append(ch);
                 else
-                    str.Append(ch);
+                    words.Append(ch);
             }
 
-            return str.ToString();
+            return words.ToString();
         }
 
         private static string unitsText(string units)
         {
-            var str = units ?? string.Empty;
-            switch (str)
+            switch (units ?? string.Empty)
             {
                 case "°C":
                     return "°C";
@@ -491,19 +490,19 @@ namespace SOLNOTEC.SDK.EntityModel
                         break;
                 }
 
-                var part = findPartValue(control);
+                var value = findPartValue(control);
                 if (control.dropDown != null)
                 {
-                    var available = part == null || part.available.Count <= 0
+                    var available = value == null || value.available.Count <= 0
                         ? new List<string> {string.Empty}
-                        : part.available;
+                        : value.available;
                     control.dropDown.setAvailable(available);
                     control.lastChoices = string.Join("\n", available.ToArray());
                 }
 
                 if (control.slider != null)
                 {
-                    var range = part?.range;
+                    var range = value?.range;
                     control.slider.setRange(range?.min ?? 0d, range?.max ?? 100d, stepOf(range));
                     control.lastChoices = rangeText(range);
                 }
@@ -559,45 +558,45 @@ namespace SOLNOTEC.SDK.EntityModel
 
         private void updateControls()
         {
-            var state = getDevice().isAvailable;
+            var available = getDevice().isAvailable;
             lock (controlsLock)
-                foreach (var part in controls)
+                foreach (var control in controls)
                 {
-                    var value = findPartValue(part);
-                    var hasValue = state && value != null && value.canSet;
-                    if (part.toggleSwitch != null)
+                    var value = findPartValue(control);
+                    var hasValue = available && value != null && value.canSet;
+                    if (control.toggleSwitch != null)
                     {
                         if (value != null)
-                            part.toggleSwitch.setValue(value.isOn);
-                        part.toggleSwitch.updateUI(true, hasValue);
+                            control.toggleSwitch.setValue(value.isOn);
+                        control.toggleSwitch.updateUI(true, hasValue);
                     }
 
-                    if (part.dropDown != null)
+                    if (control.dropDown != null)
                     {
-                        var available = value != null ? string.Join("\n", value.available.ToArray()) : string.Empty;
-                        if (value != null && value.available.Count > 0 && available != part.lastChoices)
+                        var choices = value != null ? string.Join("\n", value.available.ToArray()) : string.Empty;
+                        if (value != null && value.available.Count > 0 && choices != control.lastChoices)
                         {
-                            part.lastChoices = available;
-                            part.dropDown.updateAvailable(value.available);
+                            control.lastChoices = choices;
+                            control.dropDown.updateAvailable(value.available);
                         }
 
                         if (value != null)
-                            part.dropDown.setValue(value.text ?? string.Empty);
-                        part.dropDown.updateUI(true, hasValue);
+                            control.dropDown.setValue(value.text ?? string.Empty);
+                        control.dropDown.updateUI(true, hasValue);
                     }
 
-                    if (part.slider == null)
+                    if (control.slider == null)
                         continue;
                     var range = value?.range;
-                    if (range != null && rangeText(range) != part.lastChoices)
+                    if (range != null && rangeText(range) != control.lastChoices)
                     {
-                        part.lastChoices = rangeText(range);
-                        part.slider.updateRange(range.min, range.max, stepOf(range));
+                        control.lastChoices = rangeText(range);
+                        control.slider.updateRange(range.min, range.max, stepOf(range));
                     }
 
                     if (value != null)
-                        part.slider.setValue(value.number);
-                    part.slider.updateUI(true, hasValue);
+                        control.slider.setValue(value.number);
+                    control.slider.updateUI(true, hasValue);
                 }
         }
 
@@ -612,11 +611,11 @@ namespace SOLNOTEC.SDK.EntityModel
             onConsole?.Invoke(string.Format("{0} {1} enableDisableUI(state: {2})", "SOLNOTEC.SDK", getDevice().Name,
                 state));
             var uiCrosspoint = state ? uiEnabled() : uiDisabled();
-            var elError = state ? string.Empty : "Device Is Disabled";
+            var errorMessage = state ? string.Empty : "Device Is Disabled";
             using (((DriverEntity)getOwner().Base).PropertyChangeTracker.StartBatchedUpdate(false))
             {
                 ((SOLNOTECProperty<string>)getOwner().Properties["ceUICrosspoint"]).Value = uiCrosspoint;
-                ((SOLNOTECProperty<string>)getOwner().Properties["ceErrorMsg"]).Value = elError;
+                ((SOLNOTECProperty<string>)getOwner().Properties["ceErrorMsg"]).Value = errorMessage;
             }
 
             updateElementUI(state);
@@ -629,17 +628,17 @@ namespace SOLNOTEC.SDK.EntityModel
             var uiCrosspoint = string.Empty;
             lock (controlsLock)
             {
-                var enumerable = (from part in controls
-                    where part.dropDown != null
-                    select part.dropDown).ToList();
-                for (var index = 0; index < enumerable.Count; index += 2)
+                var dropDowns = (from control in controls
+                    where control.dropDown != null
+                    select control.dropDown).ToList();
+                for (var index = 0; index < dropDowns.Count; index += 2)
                     uiCrosspoint += CPLLCSDKUIX.uiButtonGroupBegin(15) +
-                                    string.Concat(enumerable.Skip(index).Take(2).Select(x => x.createUI(12))
+                                    string.Concat(dropDowns.Skip(index).Take(2).Select(x => x.createUI(12))
                                         .ToArray()) + CPLLCSDKUIX.uiButtonGroupEnd(15);
-                foreach (var part in controls.Where(part => part.toggleSwitch != null))
-                    uiCrosspoint += part.toggleSwitch.createUI(12);
-                foreach (var part in controls.Where(part => part.slider != null))
-                    uiCrosspoint += part.slider.createUI(12);
+                foreach (var control in controls.Where(control => control.toggleSwitch != null))
+                    uiCrosspoint += control.toggleSwitch.createUI(12);
+                foreach (var control in controls.Where(control => control.slider != null))
+                    uiCrosspoint += control.slider.createUI(12);
             }
 
             if (uiCrosspoint.Length > 0)
@@ -659,14 +658,14 @@ namespace SOLNOTEC.SDK.EntityModel
 
         private void updateElementUI(bool state)
         {
-            var ceIcon = state ? statusText() : "[?]";
-            onConsole?.Invoke("CS+ " + getDevice().Name + " updateElementUI forced: " + ceIcon);
+            var subtitle = state ? statusText() : "[?]";
+            onConsole?.Invoke("CS+ " + getDevice().Name + " updateElementUI forced: " + subtitle);
             using (((DriverEntity)getOwner().Base).PropertyChangeTracker.StartBatchedUpdate(false))
             {
                 ((SOLNOTECProperty<string>)getOwner().Properties["snmpIcon"]).Value = getSettings().iconOpen;
                 ((SOLNOTECProperty<string>)getOwner().Properties["ceUITitle"]).Value = getSettings().uiTitle;
-                ((SOLNOTECProperty<string>)getOwner().Properties["ceUISubtitle"]).Value = ceIcon;
-                ((SOLNOTECProperty<string>)getOwner().Properties["ceUIButtonMsg01"]).Value = ceIcon;
+                ((SOLNOTECProperty<string>)getOwner().Properties["ceUISubtitle"]).Value = subtitle;
+                ((SOLNOTECProperty<string>)getOwner().Properties["ceUIButtonMsg01"]).Value = subtitle;
             }
         }
 
@@ -677,20 +676,20 @@ namespace SOLNOTEC.SDK.EntityModel
             var part = getPartDevices().Select(x => x.Capabilities.poolPart).FirstOrDefault(x => x.value("temp") != null);
             if (part == null)
                 return "No Pool Part";
-            var value = part.value("temp");
-            var pointSetTemp = part.value("setTemp");
-            var pointPool = part.value("pool");
-            var ceIcon = formatNumber(value.number) + unitsText(value.units);
-            if (pointSetTemp != null)
-                ceIcon = ceIcon + " of " + formatNumber(pointSetTemp.number) + unitsText(pointSetTemp.units);
-            if (pointPool != null && pointPool.text == "Spa")
-                ceIcon += " in Spa";
-            return ceIcon;
+            var temp = part.value("temp");
+            var setTemp = part.value("setTemp");
+            var pool = part.value("pool");
+            var text = formatNumber(temp.number) + unitsText(temp.units);
+            if (setTemp != null)
+                text = text + " of " + formatNumber(setTemp.number) + unitsText(setTemp.units);
+            if (pool != null && pool.text == "Spa")
+                text += " in Spa";
+            return text;
         }
 
         private static string shortKey(string key)
         {
-            return !(key == "id") ? key.ToUpperInvariant() : "I";
+            return key == "id" ? "I" : key.ToUpperInvariant();
         }
 
         private static string formatNumber(double value)
@@ -730,7 +729,7 @@ namespace SOLNOTEC.SDK.EntityModel
 
         public bool addControls()
         {
-            onConsole?.Invoke(string.Format("{0} {1} addControls(pointsNotUIC {2})", "SOLNOTEC.SDK", getDevice().Name,
+            onConsole?.Invoke(string.Format("{0} {1} addControls(layoutRetrieved {2})", "SOLNOTEC.SDK", getDevice().Name,
                 layoutRetrieved));
             if (!layoutRetrieved)
                 return false;
@@ -752,10 +751,10 @@ namespace SOLNOTEC.SDK.EntityModel
 
         private void republish()
         {
-            onConsole?.Invoke("CS+ " + getDevice().Name + " eal");
+            onConsole?.Invoke("CS+ " + getDevice().Name + " republish");
             getOwner().Entity.RaiseDefinitionChangedEvent();
             republishTimer?.Dispose();
-            republishTimer = new SOLNOTECTimer(onRepublish, 5.0, false, false);
+            republishTimer = new SOLNOTECTimer(onRepublish, republishSeconds, false, false);
         }
 
         private List<string> statusLines()
@@ -763,22 +762,22 @@ namespace SOLNOTEC.SDK.EntityModel
             var list = new List<string>();
             if (!getDevice().isAvailable)
                 list.Add("Offline");
-            foreach (var currentDevice in getPartDevices())
+            foreach (var partDevice in getPartDevices())
             {
-                var poolPart = currentDevice.Capabilities.poolPart;
+                var poolPart = partDevice.Capabilities.poolPart;
                 if (poolPart == null)
                     continue;
-                var array = poolPart.values.Where(y => y.hasRange || y.available.Count > 0).Select(valueText)
+                var texts = poolPart.values.Where(y => y.hasRange || y.available.Count > 0).Select(valueText)
                     .Where(z => !string.IsNullOrEmpty(z)).ToArray();
-                if (array.Length != 0)
-                    list.Add(currentDevice.Name + ": " + string.Join("  ", array));
+                if (texts.Length != 0)
+                    list.Add(partDevice.Name + ": " + string.Join("  ", texts));
             }
 
-            var lid = (getDevice().Manufacturer + " " + getDevice().Model).Trim();
+            var product = (getDevice().Manufacturer + " " + getDevice().Model).Trim();
             if (!string.IsNullOrEmpty(getDevice().FirmwareVersion))
-                lid = (lid + " " + getDevice().FirmwareVersion).Trim();
-            if (lid.Length > 0)
-                list.Add(lid);
+                product = (product + " " + getDevice().FirmwareVersion).Trim();
+            if (product.Length > 0)
+                list.Add(product);
             return list;
         }
 
@@ -805,11 +804,11 @@ namespace SOLNOTEC.SDK.EntityModel
             if (!getDevice().isAvailable)
                 return;
             lock (controlsLock)
-                foreach (var part in controls.Where(x => x.changeEvent != null))
+                foreach (var control in controls.Where(x => x.changeEvent != null))
                 {
-                    var value = findPartValue(part);
+                    var value = findPartValue(control);
                     if (value != null)
-                        part.changeEvent.Update(value.isOn);
+                        control.changeEvent.Update(value.isOn);
                 }
         }
 
@@ -824,8 +823,8 @@ namespace SOLNOTEC.SDK.EntityModel
                 messagesUI.initializeUI();
                 lock (controlsLock)
                 {
-                    foreach (var part in controls)
-                        initializeControlUI(part);
+                    foreach (var control in controls)
+                        initializeControlUI(control);
                     uiInitialized = true;
                 }
 
@@ -886,7 +885,7 @@ namespace SOLNOTEC.SDK.EntityModel
         {
             try
             {
-                onConsole?.Invoke("CS+ " + getDevice().Name + " eaq");
+                onConsole?.Invoke("CS+ " + getDevice().Name + " onRepublish");
                 getOwner().Entity.RaiseDefinitionChangedEvent();
             }
             catch (Exception e)
