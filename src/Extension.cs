@@ -201,16 +201,15 @@ namespace SOLNOTEC.SDK.Virtual.Pool
         {
             SOLNOTECPoolController poolController = device.Capabilities.poolController;
             return poolController.parts
-                .Concat(poolController.pools.SelectMany<SOLNOTECBaseDevice, SOLNOTECBaseDevice>(PoolPartDevices))
-                .Select<SOLNOTECBaseDevice, SOLNOTECPoolPart>(ToPoolPart);
+                .Concat(poolController.pools.SelectMany(PoolPartDevices))
+                .Select(ToPoolPart);
         }
 
         private void LinkValues()
         {
             onConsole?.Invoke(aa.ii(97655185));
-            foreach (SOLNOTECPoolPartValue value in AllParts().SelectMany<SOLNOTECPoolPart, SOLNOTECPoolPartValue>(PartValues).Where(IsSettable))
+            foreach (SOLNOTECPoolPartValue partValue in AllParts().SelectMany(PartValues).Where(IsSettable))
             {
-                SOLNOTECPoolPartValue partValue = value;
                 partValue.onSetOn = on => SetValue(partValue, on);
                 partValue.onSetNumber = number => SetValue(partValue, number);
                 partValue.onSetText = text => SetValue(partValue, text);
