@@ -219,7 +219,7 @@ namespace SOLNOTEC.Support
                         steps = (int)Math.Round(150 / ramp) + 1; // faster than every 150 ms is hard on the polling system
                         ramp = 150;
                     }
-                    bool b = target > current;
+                    bool up = target > current;
                     int rampCount = _pendingCount;
                     _timer = new Timer(ramp) { AutoReset = true };
                     _timer.Elapsed += (_, __) =>
@@ -228,11 +228,11 @@ namespace SOLNOTEC.Support
                         lock (_lock)
                         {
                             if (rampCount != _pendingCount) return;
-                            ushort c = _value;
-                            if (b)
+                            ushort value = _value;
+                            if (up)
                             {
-                                if (c + steps < target)
-                                    SetValue((ushort)(c + steps));
+                                if (value + steps < target)
+                                    SetValue((ushort)(value + steps));
                                 else
                                 {
                                     SetValue(target);
@@ -241,8 +241,8 @@ namespace SOLNOTEC.Support
                             }
                             else
                             {
-                                if (c - steps > target)
-                                    SetValue((ushort)(c - steps));
+                                if (value - steps > target)
+                                    SetValue((ushort)(value - steps));
                                 else
                                 {
                                     SetValue(target);
@@ -307,22 +307,22 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// only used by manual subscribers, results in using timers for updates
         /// </summary>
-        /// <param name="b">up or down</param>
-        private void Change(bool b)
+        /// <param name="up">up or down</param>
+        private void Change(bool up)
         {
             lock (_lock)
             {
                 ClearPending();
-                if (Step(b))
+                if (Step(up))
                 {
                     int timerCount = _pendingCount;
-                    _timer = new Timer((int)Math.Max((int)startTimer, 1)) { AutoReset = false };
+                    _timer = new Timer(Math.Max((int)startTimer, 1)) { AutoReset = false };
                     _timer.Elapsed += (sender, e) =>
                     {
                         lock (_lock)
                         {
                             if (_pendingCount != timerCount) return;
-                            if (Step(b))
+                            if (Step(up))
                             {
                                 _timer.Interval = incrementTimer;
                                 _timer.AutoReset = true;
@@ -344,26 +344,26 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// steps the current value up or down, watching for min and max
         /// </summary>
-        /// <param name="b"></param>
+        /// <param name="up"></param>
         /// <returns></returns>
-        private bool Step(bool b)
+        private bool Step(bool up)
         {
             ushort value = _value;
             ushort result;
-            if (b)
+            if (up)
                 result = value < Max ? ++value : Max;
             else
                 result = value > Min ? --value : Min;
             SetValue(result);
-            return result != (b ? Max : Min);
+            return result != (up ? Max : Min);
         }
         /// <summary>
         /// internally set without locking, assumes wrapped by a lock
         /// </summary>
-        /// <param name="b"></param>
-        private void SetValue(ushort b)
+        /// <param name="value"></param>
+        private void SetValue(ushort value)
         {
-            _value = b;
+            _value = value;
             _changedCount++;
         }
         /// <summary>

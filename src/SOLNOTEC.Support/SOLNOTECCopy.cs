@@ -29,10 +29,10 @@ namespace SOLNOTEC.Support
         public static byte[] StringToBytes(string data)
         {
             if (data==null) return new byte[0];
-            byte[] chars = new byte[data.Length];
+            byte[] bytes = new byte[data.Length];
             for (int i = 0; i < data.Length; i++)
-                chars[i] = (byte)data[i];
-            return chars;
+                bytes[i] = (byte)data[i];
+            return bytes;
         }
         #endregion
 
@@ -51,8 +51,8 @@ namespace SOLNOTEC.Support
             {
                 if (input[i] == '\\' && i + 3 < input.Length && input[i + 1] == 'x')
                 {
-                    int high = Tobh(input[i + 2]);
-                    int low = Tobh(input[i + 3]);
+                    int high = HexDigitValue(input[i + 2]);
+                    int low = HexDigitValue(input[i + 3]);
                     if (high >= 0 && low >= 0)
                     {
                         sb.Append((char)((high << 4) | low));
@@ -65,7 +65,7 @@ namespace SOLNOTEC.Support
             return sb.ToString();
         }
 
-        private static int Tobh(char c)
+        private static int HexDigitValue(char c)
         {
             if (c >= '0' && c <= '9') return c - '0';
             if (c >= 'a' && c <= 'f') return c - 'a' + 10;

@@ -32,22 +32,22 @@ namespace SOLNOTEC.Support
         {
             onConsole?.Invoke(@"SOLNOTECFile.WriteAtomic(directory = " + directory + fileName);
             EnsureDirectory(directory);
-            string m = Path.Combine(directory, fileName + tempExtension);
+            string temp = Path.Combine(directory, fileName + tempExtension);
             string final = Path.Combine(directory, fileName);
-            File.WriteAllText(m, contents);
+            File.WriteAllText(temp, contents);
             if (File.Exists(final))
             {
-                try { File.Replace(m, final, null); }
-                catch (FileNotFoundException) { File.Move(m, final); }
+                try { File.Replace(temp, final, null); }
+                catch (FileNotFoundException) { File.Move(temp, final); }
             }
-            else File.Move(m, final);
+            else File.Move(temp, final);
         }
 
         public static void Delete(string directory, string fileName)
         {
             onConsole?.Invoke(@"SOLNOTECFile.Delete(directory = " + directory + fileName);
-            string t = Path.Combine(directory, fileName);
-            if (File.Exists(t)) File.Delete(t);
+            string path = Path.Combine(directory, fileName);
+            if (File.Exists(path)) File.Delete(path);
         }
 
         public static bool Exists(string directory, string fileName)
